@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using Photon.Pun;
@@ -19,6 +20,7 @@ public static class Program
         Run.LoadPlugins(config, withSharedUpgradesPlus: !args.Contains("--without-sup"));
         Run.Start();
         Engine.Run(3f);
+        Run.ListShop();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
 }
@@ -52,6 +54,24 @@ public static class Run
         pun.AddComponent<PunManager>();
         PlayerAvatar.instance = Host = Avatar(hostPlayer, 1001);
         Teammate = Avatar(teammatePlayer, 2001);
+        OpenShop();
+    }
+
+    /// <summary>The shop, selling an upgrade item for each vanilla upgrade and each REPOLib upgrade that has one.</summary>
+    public static void OpenShop()
+    {
+        new GameObject("ShopManager").AddComponent<ShopManager>();
+        var vanilla = StatsManager.VanillaUpgrades.Select(id =>
+            new Item { name = "Item Upgrade " + Regex.Replace(id, "(?<=[a-z])(?=[A-Z])", " "), itemType = SemiFunc.itemType.upgrade });
+        foreach (var item in vanilla.Concat(REPOLib.Modules.Upgrades.PlayerUpgrades.Select(u => u.Item).Where(i => i)))
+            StatsManager.instance.itemDictionary[item.name] = item;
+    }
+
+    /// <summary>The host draws the shop's stock and prints it.</summary>
+    public static void ListShop()
+    {
+        ShopManager.instance.GetAllItemsFromStatsManager();
+        Console.WriteLine("Shop stock: " + string.Join(", ", ShopManager.instance.potentialItemUpgrades.Select(i => i.name)));
     }
 
     public static PlayerAvatar Avatar(Player owner, int viewId)
