@@ -32,11 +32,10 @@ public class ShopFilterTests
         int Stock(Item item) { shop.GetAllItemsFromStatsManager(); return shop.potentialItemUpgrades.Count(i => i == item); }
         try
         {
-            // Both players have one Map Player Count and one Tumble Wings (named one-and-done), both reached
-            // Crouch Rest's Max Purchase Amount; Tumble Climb stops at 3, its lowest level is 1, 1 copy sold.
-            foreach (var key in keys.Take(3)) { stats[key][Run.HostId] = 2; stats[key][Run.TeammateId] = 1; }
+            // Both players have Map Player Count and Tumble Wings (named one-and-done), both reached Crouch
+            // Rest's Max Purchase Amount; Tumble Climb stops at 3, its lowest level is 1, 1 copy sold.
+            foreach (var key in keys) { stats[key][Run.HostId] = 2; stats[key][Run.TeammateId] = 1; }
             stats[keys[1]][Run.TeammateId] = 2;
-            stats[keys[3]][Run.HostId] = 2; stats[keys[3]][Run.TeammateId] = 1;
             map.maxAmountInShop = 9; crouch.maxPurchase = true; crouch.maxPurchaseAmount = 2; crouch.maxAmountInShop = 3;
             climb.maxAmountInShop = 5; purchased[climb.name] = 1;
             Plugin.ExtraOneAndDone.Value = "Tumble Wings";
