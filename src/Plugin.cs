@@ -115,6 +115,8 @@ namespace SharedUpgradesFix
             Net.Register();
             gameObject.AddComponent<HostRules>();
             gameObject.AddComponent<HighestSync>();
+            if (Chainloader.PluginInfos.ContainsKey("briletro.SharedUpgrades_SLRPatch"))
+                Log.LogWarning("SharedUpgrades_SLRPatch is also installed. This compatibility mod replaces it - please remove SharedUpgrades_SLRPatch.");
 
             PluginInfo supInfo;
             Chainloader.PluginInfos.TryGetValue(SupGuid, out supInfo);
@@ -334,7 +336,8 @@ namespace SharedUpgradesFix
     }
 
     /// <summary>
-    /// On-screen popups near the bottom-left, drawn through IMGUI.
+    /// On-screen popups near the bottom-left: in Semibot RPG's stack when that mod is installed,
+    /// otherwise drawn through IMGUI.
     /// </summary>
     internal class Popups : MonoBehaviour
     {
@@ -342,13 +345,69 @@ namespace SharedUpgradesFix
         private static readonly List<KeyValuePair<string, float>> Items = new List<KeyValuePair<string, float>>();
         private static GUIStyle _style, _shadow;
 
+        private const string RpgGuid = "briletro.semibotrpg";
+        private static bool _rpgResolved;
+        private static PropertyInfo _rpgInstance;
+        private static MethodInfo _rpgNotify;
+        private static object _rpgKind;
+
         public static void Show(string text)
         {
+            if (TryRpg(text)) return;
             // The expiry is set in unscaled time, so pauses and timeScale do not hold a pop-up on
             // screen. It lasts at least 1 second, so a PopupSeconds of 0.5 still shows for 1
             // second. Only the newest 5 are kept.
             Items.Add(new KeyValuePair<string, float>(text, Time.unscaledTime + Mathf.Max(1f, Plugin.PopupSeconds.Value)));
             while (Items.Count > 5) Items.RemoveAt(0);
+        }
+
+        private static bool TryRpg(string text)
+        {
+            // Resolved once. On failure _rpgNotify stays null and every later call goes straight
+            // to the built-in stack.
+            if (!_rpgResolved)
+            {
+                _rpgResolved = true;
+                try
+                {
+                    PluginInfo info;
+                    if (Chainloader.PluginInfos.TryGetValue(RpgGuid, out info) && info.Instance != null)
+                    {
+                        var rt = info.Instance.GetType().Assembly.GetType("SemibotRPG.RpgRuntime");
+                        _rpgInstance = rt?.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                        _rpgNotify = rt?.GetMethod("Notify", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                        var ps = _rpgNotify?.GetParameters();
+                        // Notify is used only with four parameters and an enum first. Its "Other"
+                        // member is passed, else the enum's zero value.
+                        if (ps != null && ps.Length == 4 && ps[0].ParameterType.IsEnum)
+                            _rpgKind = Enum.IsDefined(ps[0].ParameterType, "Other") ? Enum.Parse(ps[0].ParameterType, "Other") : Enum.ToObject(ps[0].ParameterType, 0);
+                        else
+                            _rpgNotify = null;
+                        if (_rpgInstance == null || _rpgNotify == null)
+                            Plugin.Log.LogWarning("Semibot RPG is installed but its RpgRuntime.Notify wasn't found - using the built-in pop-up stack.");
+                    }
+                }
+                catch (Exception e)
+                {
+                    _rpgNotify = null;
+                    Plugin.Debug("Semibot RPG pop-ups unavailable: " + e.Message);
+                }
+            }
+            if (_rpgNotify == null) return false;
+            try
+            {
+                // Read on each call, because the runtime may not exist yet or may be replaced.
+                var rt = _rpgInstance.GetValue(null);
+                if (rt == null) return false;
+                // The last argument is a key per text.
+                _rpgNotify.Invoke(rt, new object[] { _rpgKind, text, Tint, "sharedupgradesfix:" + text });
+                return true;
+            }
+            catch (Exception e)
+            {
+                Plugin.Debug("Semibot RPG Notify failed: " + e.Message);
+                return false;
+            }
         }
 
         private void OnGUI()
