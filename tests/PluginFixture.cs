@@ -28,6 +28,8 @@ public sealed class PluginFixture
             "## Settings file was created by plugin SharedUpgradesPlus-compatibilitytweaks v1.5.2\n\n[Popups]\nPopupSeconds = 6\n");
         File.WriteAllText(Path.Combine(ConfigPath, "other.cfg"),
             "## Settings file was created by plugin SomeOtherPlugin v1.0.0\n\n[Popups]\nPopupSeconds = 9\n");
+        BepInEx.Paths.ConfigPath = ConfigPath;
+        BepInEx.Bootstrap.Chainloader.Load(typeof(SlrPatchPlugin)); // installed alongside, so Awake warns (J1)
         Run.LoadPlugins(ConfigPath);
         Run.Start();
         UnityEngine.Engine.Run(1f);
