@@ -19,6 +19,7 @@ public static class Program
         Run.LoadPlugins(config, withSharedUpgradesPlus: !args.Contains("--without-sup"));
         Run.Start();
         Engine.Run(3f);
+        Run.Purchases();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
 }
@@ -28,11 +29,14 @@ public static class Run
 {
     public const string HostId = "76561190000000001", TeammateId = "76561190000000002";
     public static PlayerAvatar Host, Teammate;
+    /// <summary>Upgrades that some mod keeps as plain "playerUpgrade" stats, without REPOLib.</summary>
+    public static readonly string[] StatKeyUpgrades = { "SecondChance", "TeamRadar", "PocketLight", "SpareBattery" };
 
     public static void LoadPlugins(string configPath, bool withSharedUpgradesPlus = true)
     {
         Paths.ConfigPath = configPath;
         Chainloader.Load(typeof(REPOLib.REPOLibPlugin));
+        Chainloader.Load(typeof(ExampleMod));
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
@@ -47,6 +51,7 @@ public static class Run
         PhotonNetwork.JoinRoom(room, hostPlayer);
         room.AddPlayer(teammatePlayer);
         new GameObject("StatsManager").AddComponent<StatsManager>();
+        foreach (var id in StatKeyUpgrades) StatsManager.instance.dictionaryOfDictionaries["playerUpgrade" + id] = new();
         var pun = new GameObject("PunManager");
         pun.AddComponent<PhotonView>().ViewID = 1;
         pun.AddComponent<PunManager>();
@@ -64,4 +69,55 @@ public static class Run
         StatsManager.instance.PlayerAdd(owner.UserId, owner.NickName);
         return avatar;
     }
+
+    /// <summary>
+    /// SharedUpgradesPlus has read the upgrade list (its first frame in the run); the local player
+    /// buys one vanilla and one REPOLib upgrade, and it shares each with the teammate once.
+    /// </summary>
+    public static void Purchases()
+    {
+        // At 100 % sharing the plug-in's highest-level reconciliation would share instead of
+        // SharedUpgradesPlus; this step shows SharedUpgradesPlus' own sharing.
+        var highest = Chainloader.PluginInfos[SharedUpgradesFix.Plugin.Guid].Instance.Config.Bind("Reconciliation", "MatchHighestPermanentLevel", true);
+        highest.Value = false;
+        try
+        {
+            int sent = PhotonNetwork.Outbox.Count, health = Level("playerUpgradeHealth", Teammate), pads = Level("playerUpgrade" + KneePadsUpgrade.Id, Teammate);
+            Buy(Host, "PlayerHealth");
+            Buy(Host, KneePadsUpgrade.Id, repoLib: true);
+            Console.WriteLine($"Host bought Health and Knee Pads; Teammate got Health +{Level("playerUpgradeHealth", Teammate) - health}, Knee Pads +{Level("playerUpgrade" + KneePadsUpgrade.Id, Teammate) - pads}.");
+            foreach (var e in PhotonNetwork.Outbox.Skip(sent).Where(e => e.Code == 169))
+                Console.WriteLine($"Pop-up sent as event 169 to actor {string.Join(",", e.Options.TargetActors)}: {((object[])e.Content)[1]}");
+        }
+        finally { highest.Value = true; }
+    }
+
+    /// <summary>
+    /// An upgrade item that the buyer has used, not yet applied: a vanilla one raises the level
+    /// through PunManager's "Upgrade" + effect, a REPOLib one the REPOLib upgrade of that id.
+    /// </summary>
+    public static ItemUpgrade UpgradeItem(PlayerAvatar buyer, string effect, bool repoLib = false)
+    {
+        var item = new GameObject("Item Upgrade " + effect);
+        var upgrade = item.AddComponent<ItemUpgrade>();
+        var toggle = item.AddComponent<ItemToggle>();
+        toggle.toggleState = true; toggle.playerTogglePhotonID = buyer.photonView.ViewID;
+        item.AddComponent<PhotonView>().ViewID = 5000 + ++_items;
+        if (repoLib) item.AddComponent<REPOLib.Modules.REPOLibItemUpgrade>().UpgradeId = effect;
+        else item.AddComponent<ItemUpgradePlayer>().upgrade = effect;
+        return upgrade;
+    }
+
+    private static int _items;
+
+    /// <summary>The buyer uses an upgrade item (the purchase), which is then gone.</summary>
+    public static void Buy(PlayerAvatar buyer, string effect, bool repoLib = false)
+    {
+        var item = UpgradeItem(buyer, effect, repoLib);
+        try { item.PlayerUpgrade(); }
+        finally { UnityEngine.Object.Destroy(item.gameObject); }
+    }
+
+    public static int Level(string key, PlayerAvatar player) =>
+        StatsManager.instance.dictionaryOfDictionaries[key].TryGetValue(player.steamID, out var level) ? level : 0;
 }

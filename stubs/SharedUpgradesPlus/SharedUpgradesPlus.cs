@@ -93,10 +93,11 @@ namespace SharedUpgradesPlus.Services
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static int UpgradeShareLimit(string upgradeKey) => _limit.Value;
 
-        /// <summary>Binds a toggle for each modded upgrade the registry found.</summary>
+        /// <summary>Binds a toggle for each modded upgrade the registry found; with modded upgrades off there are none.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LoadModsIntoConfig()
         {
+            upgradeToggles.Clear();
             if (!_modded.Value) return;
             foreach (var key in RegistryService.Instance.moddedUpgrades.Keys)
                 upgradeToggles[key] = _config.Bind("Modded Upgrades", key.Substring("playerUpgrade".Length), true, "Share this modded upgrade.");
