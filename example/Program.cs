@@ -19,6 +19,7 @@ public static class Program
         Run.LoadPlugins(config, withSharedUpgradesPlus: !args.Contains("--without-sup"));
         Run.Start();
         Engine.Run(3f);
+        Run.OpenStatsPanel();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
 }
@@ -35,6 +36,7 @@ public static class Run
         Chainloader.Load(typeof(REPOLib.REPOLibPlugin));
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
+        Chainloader.Load(typeof(TextUpgradesUIScale.TextUpgradesUIScalePlugin));
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
 
@@ -52,6 +54,30 @@ public static class Run
         pun.AddComponent<PunManager>();
         PlayerAvatar.instance = Host = Avatar(hostPlayer, 1001);
         Teammate = Avatar(teammatePlayer, 2001);
+        Hud();
+    }
+
+    /// <summary>
+    /// The HUD, 640 x 360, centred in a wider screen canvas (800 x 360), with the stamina panel and
+    /// the upgrade list on it. Their Start runs on the next frame.
+    /// </summary>
+    public static void Hud()
+    {
+        var canvas = (RectTransform)new GameObject("Canvas", typeof(RectTransform)).transform;
+        canvas.rect = new Rect(-400, -180, 800, 360);
+        var hud = (RectTransform)new GameObject("HUD", typeof(RectTransform)).transform;
+        hud.rect = new Rect(-320, -180, 640, 360);
+        hud.parent = canvas;
+        EnergyUI.Create(hud);
+        StatsUI.Create(hud);
+    }
+
+    /// <summary>Opens the stats panel and prints what it shows.</summary>
+    public static void OpenStatsPanel()
+    {
+        var panel = StatsUI.instance;
+        panel.Fetch();
+        Console.WriteLine($"Stats panel, font {panel.Text.fontSize:0.#}:\n{panel.Text.text}{panel.textNumbers.text}");
     }
 
     public static PlayerAvatar Avatar(Player owner, int viewId)

@@ -243,6 +243,38 @@ public class StatsUI : SemiUI
 
     private void Awake() => instance = this;
 
+    /// <summary>
+    /// The panel as the game lays it out on the HUD, in plain numbers (HUD units, font 20): the
+    /// names text is the panel's own object, 240 x 200 below its top-left pivot; the level numbers
+    /// sit left of it, the header above it (reaching 8 left of the names) and the scanlines behind.
+    /// It opens at (-300, 40) and parks at (-560, 40), where it starts.
+    /// </summary>
+    public static StatsUI Create(RectTransform hud)
+    {
+        var panel = new GameObject("Upgrades", typeof(RectTransform), typeof(TextMeshProUGUI), typeof(StatsUI)).GetComponent<StatsUI>();
+        panel.transform.parent = hud;
+        panel.Text = panel.GetComponent<TextMeshProUGUI>();
+        panel.Text.rectTransform.rect = new Rect(0, -200, 240, 200);
+        panel.textNumbers = Child(panel, "Numbers", new Rect(0, -200, 24, 200), new Vector2(-30, 0));
+        panel.textNumbers.color = new Color(1f, 0.8f, 0.2f);
+        panel.upgradesHeader = Child(panel, "Header", new Rect(-8, -12, 160, 24), new Vector2(0, 24));
+        panel.scanlineObject = new GameObject("Scanlines", typeof(RectTransform));
+        panel.scanlineObject.transform.parent = panel.transform;
+        panel.showPosition = new Vector2(-300, 40);
+        panel.hidePosition = panel.hidePositionCurrent = new Vector2(-560, 40);
+        panel.Text.rectTransform.anchoredPosition = panel.hidePositionCurrent;
+        return panel;
+    }
+
+    private static TextMeshProUGUI Child(StatsUI panel, string name, Rect rect, Vector2 position)
+    {
+        var text = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        text.transform.parent = panel.transform;
+        text.rectTransform.rect = rect;
+        text.rectTransform.anchoredPosition = position;
+        return text;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
 
@@ -280,6 +312,18 @@ public class EnergyUI : SemiUI
 {
     public static EnergyUI instance;
     private void Awake() => instance = this;
+
+    /// <summary>The stamina panel on the HUD: 140 x 30 around its pivot, open at (-300, 150), so its bottom is at 135.</summary>
+    public static EnergyUI Create(RectTransform hud)
+    {
+        var panel = new GameObject("Energy", typeof(RectTransform), typeof(EnergyUI)).GetComponent<EnergyUI>();
+        var rect = (RectTransform)panel.transform;
+        rect.parent = hud;
+        rect.rect = new Rect(0, -15, 140, 30);
+        panel.showPosition = panel.hidePositionCurrent = rect.anchoredPosition = new Vector2(-300, 150);
+        panel.hidePosition = new Vector2(-560, 150);
+        return panel;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
