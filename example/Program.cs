@@ -21,6 +21,7 @@ public static class Program
         Run.Start();
         Engine.Run(3f);
         Run.Purchases();
+        Run.OpenStatsPanel();
         Run.ListShop();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
@@ -41,6 +42,7 @@ public static class Run
         Chainloader.Load(typeof(ExampleMod));
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
+        Chainloader.Load(typeof(TextUpgradesUIScale.TextUpgradesUIScalePlugin));
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
 
@@ -60,6 +62,7 @@ public static class Run
         PlayerAvatar.instance = Host = Avatar(hostPlayer, 1001);
         Teammate = Avatar(teammatePlayer, 2001);
         OpenShop();
+        Hud();
     }
 
     /// <summary>The shop, selling an upgrade item for each vanilla upgrade and each REPOLib upgrade that has one.</summary>
@@ -77,6 +80,29 @@ public static class Run
     {
         ShopManager.instance.GetAllItemsFromStatsManager();
         Console.WriteLine("Shop stock: " + string.Join(", ", ShopManager.instance.potentialItemUpgrades.Select(i => i.name)));
+    }
+
+    /// <summary>
+    /// The HUD, 640 x 360, centred in a wider screen canvas (800 x 360), with the stamina panel and
+    /// the upgrade list on it. Their Start runs on the next frame.
+    /// </summary>
+    public static void Hud()
+    {
+        var canvas = (RectTransform)new GameObject("Canvas", typeof(RectTransform)).transform;
+        canvas.rect = new Rect(-400, -180, 800, 360);
+        var hud = (RectTransform)new GameObject("HUD", typeof(RectTransform)).transform;
+        hud.rect = new Rect(-320, -180, 640, 360);
+        hud.parent = canvas;
+        EnergyUI.Create(hud);
+        StatsUI.Create(hud);
+    }
+
+    /// <summary>Opens the stats panel and prints what it shows.</summary>
+    public static void OpenStatsPanel()
+    {
+        var panel = StatsUI.instance;
+        panel.Fetch();
+        Console.WriteLine($"Stats panel, font {panel.Text.fontSize:0.#}:\n{panel.Text.text}{panel.textNumbers.text}");
     }
 
     public static PlayerAvatar Avatar(Player owner, int viewId)
