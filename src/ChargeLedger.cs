@@ -90,7 +90,7 @@ internal sealed class ChargeLedger : MonoBehaviour {
         if (lateSync != null) harmony.Patch(lateSync, prefix: new HarmonyMethod(typeof(ChargeLedger), nameof(FilterLegacyCatchup)));
         // Run first and before the MoreUpgrades hook so managed items are claimed before another
         // adapter applies them.
-        harmony.Patch(itemUpgrade, prefix: new HarmonyMethod(typeof(ChargeLedger), nameof(ItemUse)) { priority = Priority.First, before = ["example.moreupgrades"] });
+        harmony.Patch(itemUpgrade, prefix: new HarmonyMethod(typeof(ChargeLedger), nameof(ItemUse)) { priority = Priority.First, before = ["bulletbot.moreupgrades"] });
         harmony.Patch(setLevel, prefix: new HarmonyMethod(typeof(ChargeLedger), nameof(BeforeChange)), postfix: new HarmonyMethod(typeof(ChargeLedger), nameof(AfterChange)));
         harmony.Patch(_apply, prefix: new HarmonyMethod(typeof(ChargeLedger), nameof(BeforeChange)), postfix: new HarmonyMethod(typeof(ChargeLedger), nameof(AfterChange)));
         harmony.Patch(upgradeEvent, prefix: new HarmonyMethod(typeof(ChargeLedger), nameof(UpgradeEvent)));
