@@ -19,6 +19,7 @@ public static class Program
         Run.LoadPlugins(config, withSharedUpgradesPlus: !args.Contains("--without-sup"));
         Run.Start();
         Engine.Run(3f);
+        Run.ExtraLifeCharge();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
 }
@@ -35,6 +36,7 @@ public static class Run
         Chainloader.Load(typeof(REPOLib.REPOLibPlugin));
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
+        ExtraLife();
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
 
@@ -63,5 +65,35 @@ public static class Run
         avatar.steamID = owner.UserId; avatar.playerName = owner.NickName;
         StatsManager.instance.PlayerAdd(owner.UserId, owner.NickName);
         return avatar;
+    }
+
+    /// <summary>The consumable "Extra Life", registered through REPOLib unless a mod already did.</summary>
+    public static REPOLib.Modules.PlayerUpgrade ExtraLife() =>
+        REPOLib.Modules.Upgrades.TryGetUpgrade("Extra Life", out var upgrade) ? upgrade
+            : REPOLib.Modules.Upgrades.RegisterUpgrade("Extra Life", new Item { name = "Item Upgrade Extra Life" }, null, null);
+
+    private static int _itemViews = 9000;
+
+    /// <summary>A REPOLib upgrade item that the buyer has used: PlayerUpgrade() is the purchase.</summary>
+    public static ItemUpgrade UpgradeItem(PlayerAvatar buyer, string upgradeId)
+    {
+        var item = new GameObject("Upgrade " + upgradeId, typeof(ItemUpgrade), typeof(ItemToggle), typeof(PhotonView), typeof(REPOLib.Modules.REPOLibItemUpgrade));
+        var toggle = item.GetComponent<ItemToggle>();
+        toggle.toggleState = true; toggle.playerTogglePhotonID = buyer.photonView.ViewID;
+        item.GetComponent<PhotonView>().ViewID = ++_itemViews;
+        item.GetComponent<REPOLib.Modules.REPOLibItemUpgrade>().UpgradeId = upgradeId;
+        return item.GetComponent<ItemUpgrade>();
+    }
+
+    /// <summary>The local player picks up an Extra Life and spends one charge.</summary>
+    public static void ExtraLifeCharge()
+    {
+        var levels = ExtraLife().PlayerDictionary;
+        string Charges() => $"Host {levels[HostId]}, Teammate {levels[TeammateId]}";
+        UpgradeItem(Host, "Extra Life").PlayerUpgrade();
+        Console.WriteLine("Extra Life picked up by Host; charges: " + Charges());
+        ExtraLife().SetLevel(HostId, levels[HostId] - 1);
+        Engine.Run(1f);
+        Console.WriteLine("Host spends one; a second later, charges: " + Charges());
     }
 }
