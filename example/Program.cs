@@ -22,6 +22,7 @@ public static class Program
         Engine.Run(3f);
         Run.Purchases();
         Run.OpenStatsPanel();
+        Run.ExtraLifeCharge();
         Run.ListShop();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
@@ -43,6 +44,7 @@ public static class Run
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
         Chainloader.Load(typeof(TextUpgradesUIScale.TextUpgradesUIScalePlugin));
+        ExtraLife();
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
 
@@ -166,4 +168,21 @@ public static class Run
 
     public static int Level(string key, PlayerAvatar player) =>
         StatsManager.instance.dictionaryOfDictionaries[key].TryGetValue(player.steamID, out var level) ? level : 0;
+
+    /// <summary>The consumable "Extra Life", registered through REPOLib unless a mod already did.</summary>
+    public static REPOLib.Modules.PlayerUpgrade ExtraLife() =>
+        REPOLib.Modules.Upgrades.TryGetUpgrade("Extra Life", out var upgrade) ? upgrade
+            : REPOLib.Modules.Upgrades.RegisterUpgrade("Extra Life", new Item { name = "Item Upgrade Extra Life" }, null, null);
+
+    /// <summary>The local player picks up an Extra Life and spends one charge.</summary>
+    public static void ExtraLifeCharge()
+    {
+        var levels = ExtraLife().PlayerDictionary;
+        string Charges() => $"Host {levels[HostId]}, Teammate {levels[TeammateId]}";
+        UpgradeItem(Host, "Extra Life", repoLib: true).PlayerUpgrade();
+        Console.WriteLine("Extra Life picked up by Host; charges: " + Charges());
+        ExtraLife().SetLevel(HostId, levels[HostId] - 1);
+        Engine.Run(1f);
+        Console.WriteLine("Host spends one; a second later, charges: " + Charges());
+    }
 }
