@@ -95,7 +95,7 @@ internal sealed class HostRules : MonoBehaviour
         var upgrades = Catalog.All.OrderBy(u => u.Key, StringComparer.Ordinal).ToArray();
         return new object[]
         {
-            2, "1.5.2",
+            2, Plugin.Version,
             new[] { Plugin.OnlyRealPurchases.Value, Plugin.ShareOnce.Value, Plugin.SkipTeamPooled.Value, Plugin.CapAtModMaxLevel.Value,
                     Plugin.ShareSyncHostUpgrades.Value, Plugin.SendPopups.Value, Plugin.ReconcileHighest.Value, Plugin.SyncTeamContributions.Value, Plugin.RepairSlrTeamIdentity.Value,
                     Plugin.RepairMoreItemValue.Value, Plugin.RepairMoreItemResist.Value, Plugin.ShowTeamPooledLevels.Value,
