@@ -17,7 +17,7 @@ namespace SharedUpgradesFix;
 internal static class Hooks
 {
     private const string SupNs = "SharedUpgradesPlus.";
-    private const string MoreUpgradesGuid = "ralrerio.moreupgrades";
+    private const string MoreUpgradesGuid = "bulletbot.moreupgrades";
 
     private static int _purchaseDepth;
     private static int _supHookDepth;
