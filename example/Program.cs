@@ -19,6 +19,7 @@ public static class Program
         Run.LoadPlugins(config, withSharedUpgradesPlus: !args.Contains("--without-sup"));
         Run.Start();
         Engine.Run(3f);
+        Run.TeamEffects();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
 }
@@ -35,6 +36,8 @@ public static class Run
         Chainloader.Load(typeof(REPOLib.REPOLibPlugin));
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
+        Chainloader.Load(typeof(MoreUpgrades.MoreUpgradesPlugin));
+        Chainloader.Load(typeof(SLRUpgradePack.SLRUpgradePackPlugin));
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
 
@@ -52,6 +55,16 @@ public static class Run
         pun.AddComponent<PunManager>();
         PlayerAvatar.instance = Host = Avatar(hostPlayer, 1001);
         Teammate = Avatar(teammatePlayer, 2001);
+    }
+
+    /// <summary>MoreUpgrades' and SLRUpgradePack's team effects once each player has one level.</summary>
+    public static void TeamEffects()
+    {
+        var density = SLRUpgradePack.SLRUpgradePackPlugin.Instance.ValuableDensity;
+        var value = MoreUpgrades.MoreUpgradesPlugin.instance.GetItem("Item Value").playerUpgrade;
+        foreach (var id in new[] { HostId, TeammateId }) { density.UpgradeRegister.SetLevel(id, 1); value.SetLevel(id, 1); }
+        Console.WriteLine($"Team effects: SLR Valuable Density counts {density.GetTotalConnectedPlayerLevels()} levels; "
+            + $"MoreUpgrades values a $100 valuable at ${MoreUpgrades.Patches.ValuableObjectPatch.DollarValueSetLogic(100f):0}.");
     }
 
     public static PlayerAvatar Avatar(Player owner, int viewId)

@@ -184,6 +184,7 @@ namespace UnityEngine
             Time.time += deltaTime; Time.unscaledTime += deltaTime;
             var live = Behaviours.Where(b => b && b.enabled && b.gameObject.activeInHierarchy).ToList();
             foreach (var b in live.Where(b => !b.started)) { b.started = true; Call(b, "Start"); }
+            foreach (var b in live) if (b) Call(b, "FixedUpdate");
             foreach (var b in live) if (b) Call(b, "Update");
             foreach (var b in live) if (b) Call(b, "LateUpdate");
             GUI.Drawn.Clear();
