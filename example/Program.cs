@@ -24,6 +24,7 @@ public static class Program
         Run.OpenStatsPanel();
         Run.ExtraLifeCharge();
         Run.ListShop();
+        Run.TeamEffects();
         Console.WriteLine("Settings file: " + Path.Combine(config, SharedUpgradesFix.Plugin.Guid + ".cfg"));
     }
 }
@@ -44,6 +45,8 @@ public static class Run
         if (withSharedUpgradesPlus) Chainloader.Load(typeof(SharedUpgradesPlus.SharedUpgradesPlusPlugin));
         Chainloader.Load(typeof(WesleysEnemies.WesleysEnemiesPlugin));
         Chainloader.Load(typeof(TextUpgradesUIScale.TextUpgradesUIScalePlugin));
+        Chainloader.Load(typeof(MoreUpgrades.MoreUpgradesPlugin));
+        Chainloader.Load(typeof(SLRUpgradePack.SLRUpgradePackPlugin));
         ExtraLife();
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
@@ -105,6 +108,16 @@ public static class Run
         var panel = StatsUI.instance;
         panel.Fetch();
         Console.WriteLine($"Stats panel, font {panel.Text.fontSize:0.#}:\n{panel.Text.text}{panel.textNumbers.text}");
+    }
+
+    /// <summary>MoreUpgrades' and SLRUpgradePack's team effects once each player has one level.</summary>
+    public static void TeamEffects()
+    {
+        var density = SLRUpgradePack.SLRUpgradePackPlugin.Instance.ValuableDensity;
+        var value = MoreUpgrades.MoreUpgradesPlugin.instance.GetItem("Item Value").playerUpgrade;
+        foreach (var id in new[] { HostId, TeammateId }) { density.UpgradeRegister.SetLevel(id, 1); value.SetLevel(id, 1); }
+        Console.WriteLine($"Team effects: SLR Valuable Density counts {density.GetTotalConnectedPlayerLevels()} levels; "
+            + $"MoreUpgrades values a $100 valuable at ${MoreUpgrades.Patches.ValuableObjectPatch.DollarValueSetLogic(100f):0}.");
     }
 
     public static PlayerAvatar Avatar(Player owner, int viewId)
