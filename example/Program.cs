@@ -47,7 +47,6 @@ public static class Run
         Chainloader.Load(typeof(TextUpgradesUIScale.TextUpgradesUIScalePlugin));
         Chainloader.Load(typeof(MoreUpgrades.MoreUpgradesPlugin));
         Chainloader.Load(typeof(SLRUpgradePack.SLRUpgradePackPlugin));
-        ExtraLife();
         Chainloader.Load(typeof(SharedUpgradesFix.Plugin));
     }
 
@@ -182,10 +181,12 @@ public static class Run
     public static int Level(string key, PlayerAvatar player) =>
         StatsManager.instance.dictionaryOfDictionaries[key].TryGetValue(player.steamID, out var level) ? level : 0;
 
-    /// <summary>The consumable "Extra Life", registered through REPOLib unless a mod already did.</summary>
-    public static REPOLib.Modules.PlayerUpgrade ExtraLife() =>
-        REPOLib.Modules.Upgrades.TryGetUpgrade("Extra Life", out var upgrade) ? upgrade
-            : REPOLib.Modules.Upgrades.RegisterUpgrade("Extra Life", new Item { name = "Item Upgrade Extra Life" }, null, null);
+    /// <summary>MoreUpgrades' consumable "Extra Life", a REPOLib upgrade.</summary>
+    public static REPOLib.Modules.PlayerUpgrade ExtraLife()
+    {
+        REPOLib.Modules.Upgrades.TryGetUpgrade("Extra Life", out var upgrade);
+        return upgrade;
+    }
 
     /// <summary>The local player picks up an Extra Life and spends one charge.</summary>
     public static void ExtraLifeCharge()

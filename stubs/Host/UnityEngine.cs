@@ -1,6 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine), which only exists inside the game: objects with
 // Unity's null rules, components on game objects, a frame driver (Engine) that calls Awake, Start,
-// Update, LateUpdate and OnGUI, time, maths, IMGUI (labels are recorded, not drawn) and plain
+// FixedUpdate, Update, LateUpdate and OnGUI, time, maths, IMGUI (labels are recorded, not drawn) and plain
 // 2D/3D geometry for transforms. Only what the plug-in and the other stand-ins use.
 using System;
 using System.Collections.Generic;
