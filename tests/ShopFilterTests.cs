@@ -18,10 +18,11 @@ public class ShopFilterTests
         var stats = StatsManager.instance.dictionaryOfDictionaries;
         var purchased = StatsManager.instance.itemsPurchased;
         Item map = items["Item Upgrade Map Player Count"], crouch = items["Item Upgrade Crouch Rest"],
-            wings = items["Item Upgrade Tumble Wings"], climb = items["Item Upgrade Tumble Climb"];
-        Item[] used = [map, crouch, wings, climb];
+            wings = items["Item Upgrade Tumble Wings"], climb = items["Item Upgrade Tumble Climb"],
+            slots = items["Item Upgrade InventorySlot"], safe = items["Item Upgrade SafeTrigger"];
+        Item[] used = [map, crouch, wings, climb, slots, safe];
         var limits = used.Select(i => (i.maxPurchase, i.maxPurchaseAmount, i.maxAmountInShop)).ToArray();
-        string[] keys = ["playerUpgradeMapPlayerCount", "playerUpgradeCrouchRest", "playerUpgradeTumbleWings", "playerUpgradeTumbleClimb"];
+        string[] keys = ["playerUpgradeMapPlayerCount", "playerUpgradeCrouchRest", "playerUpgradeTumbleWings", "playerUpgradeTumbleClimb", "playerUpgradeInventorySlot", "playerUpgradeSafeTrigger"];
         var levels = keys.Select(k => new Dictionary<string, int>(stats[k])).ToArray();
         var shop = ShopManager.instance;
         var stand = new GameObject("Upgrade stand").AddComponent<UpgradeStand>();
@@ -33,17 +34,19 @@ public class ShopFilterTests
         try
         {
             // Both players have Map Player Count and Tumble Wings (named one-and-done), both reached Crouch
-            // Rest's Max Purchase Amount; Tumble Climb stops at 3, its lowest level is 1, 1 copy sold.
+            // Rest's Max Purchase Amount, SLR Inventory Slot's MaxLevel 3 and Safe Trigger's full chance
+            // (0.25 a level: 4); Tumble Climb stops at 3, its lowest level is 1, 1 copy sold.
             foreach (var key in keys) { stats[key][Run.HostId] = 2; stats[key][Run.TeammateId] = 1; }
             stats[keys[1]][Run.TeammateId] = 2;
+            foreach (var id in new[] { Run.HostId, Run.TeammateId }) (stats[keys[4]][id], stats[keys[5]][id]) = (3, 4);
             map.maxAmountInShop = 9; crouch.maxPurchase = true; crouch.maxPurchaseAmount = 2; crouch.maxAmountInShop = 3;
             climb.maxAmountInShop = 5; purchased[climb.name] = 1;
             Plugin.ExtraOneAndDone.Value = "Tumble Wings";
             Plugin.ShopStopsAtLevel.Value = "Tumble Climb=3";
 
             Assert.Equal(2, Stock(climb));
-            Assert.All(new[] { map, crouch, wings }, i => Assert.DoesNotContain(i, shop.potentialItemUpgrades));
-            Assert.True(Logged("Shop stock left out Map Player Count, Crouch Rest, Tumble Wings: nobody connected can use another copy."));
+            Assert.All(new[] { map, crouch, wings, slots, safe }, i => Assert.DoesNotContain(i, shop.potentialItemUpgrades));
+            Assert.True(Logged("Shop stock left out Map Player Count, Crouch Rest, Tumble Wings, Inventory Slot, Safe Trigger: nobody connected can use another copy."));
             Assert.Equal((false, 0, 9), (map.maxPurchase, map.maxPurchaseAmount, map.maxAmountInShop));
             Assert.Equal(5, climb.maxAmountInShop);
 
@@ -52,7 +55,7 @@ public class ShopFilterTests
             Assert.False(Logged("Upgrade stand reroll"));
             Plugin.DebugLogging.Value = true;
             Assert.Same(climb, stand.GetWeightedUpgradeExcluding([]));
-            Assert.True(Logged("[debug] Upgrade stand reroll left out Map Player Count, Crouch Rest, Tumble Wings"));
+            Assert.True(Logged("[debug] Upgrade stand reroll left out Map Player Count, Crouch Rest, Tumble Wings, Inventory Slot, Safe Trigger"));
 
             // A throwing call still gets the limits back.
             items["broken"] = null;
@@ -62,10 +65,10 @@ public class ShopFilterTests
 
             // A client, or the setting off: the game's own stock.
             room.SetMasterClient(room.Players[2]);
-            Assert.Equal((9, 2, 4), (Stock(map), Stock(crouch), Stock(climb)));
+            Assert.Equal((9, 2, 4, 1, 1), (Stock(map), Stock(crouch), Stock(climb), Stock(slots), Stock(safe)));
             room.SetMasterClient(room.Players[1]);
             Plugin.HideFinishedUpgrades.Value = false;
-            Assert.Equal((9, 2, 4), (Stock(map), Stock(crouch), Stock(climb)));
+            Assert.Equal((9, 2, 4, 1, 1), (Stock(map), Stock(crouch), Stock(climb), Stock(slots), Stock(safe)));
             Assert.Same(map, stand.GetWeightedUpgradeExcluding([]));
         }
         finally
