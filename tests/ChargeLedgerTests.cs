@@ -33,6 +33,8 @@ public class ChargeLedgerTests
         Player late = new(3, "76561190000000503", "Late"), fresh = new(4, "76561190000000504", "Fresh");
         var made = new List<GameObject>();
         var history = Plugin.GrantConsumablesToLateJoiners.Value;
+        var team = (BepInEx.Configuration.ConfigEntry<bool>)MoreUpgrades.MoreUpgradesPlugin.instance.GetItem("Extra Life").configEntries["Allow Team Upgrades"];
+        var teamWas = team.Value;
         PlayerAvatar Join(Player player, int view) { room.AddPlayer(player); var avatar = Run.Avatar(player, view); made.Add(avatar.gameObject); Engine.Run(0.5f); return avatar; }
         ItemUpgrade Item(PlayerAvatar buyer) { var item = Run.UpgradeItem(buyer, "Extra Life", repoLib: true); made.Add(item.gameObject); return item; }
         Restoring(() =>
@@ -40,8 +42,11 @@ public class ChargeLedgerTests
             try
             {
                 StatsManager.instance.ResetAllStats();
+                team.Value = true; // MoreUpgrades' own adapter would give the team the level: the ledger decides
                 var item = Item(Run.Host);
                 item.PlayerUpgrade(); item.PlayerUpgrade();
+                // An unproven pickup (no network view ID) is granted neither by the ledger nor by MoreUpgrades' adapter.
+                var unproven = Item(Run.Host); unproven.GetComponent<PhotonView>().ViewID = 0; unproven.PlayerUpgrade();
                 Assert.Equal((1, 1), (Levels[Run.HostId], Levels[Run.TeammateId]));
                 Run.ExtraLife().SetLevel(Run.HostId, 0);
                 // The teammate's pickup, relayed: the host checks the item and grants everyone.
@@ -82,7 +87,7 @@ public class ChargeLedgerTests
             }
             finally
             {
-                Plugin.GrantConsumablesToLateJoiners.Value = history;
+                Plugin.GrantConsumablesToLateJoiners.Value = history; team.Value = teamWas;
                 room.RemovePlayer(late); room.RemovePlayer(fresh);
                 made.ForEach(UnityEngine.Object.Destroy);
             }
