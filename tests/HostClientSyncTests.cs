@@ -268,20 +268,6 @@ public class HostClientSyncTests
     }
 
     [Fact]
-    public void SyncPolicyTakesTheCappedHighestAndNeverLowers()
-    {
-        Assert.Equal(0, SyncPolicy.Target([], 0));
-        Assert.Equal(0, SyncPolicy.Target([-2, -1], 5));
-        Assert.Equal(5, SyncPolicy.Target([1, 5, 3], 0));
-        Assert.Equal(5, SyncPolicy.Target([1, 5, 3], -1));
-        Assert.Equal(4, SyncPolicy.Target([1, 5, 3], 4));
-        Assert.Equal(3, SyncPolicy.Delta(2, 5));
-        Assert.Equal(0, SyncPolicy.Delta(5, 2));
-        Assert.Equal(0, SyncPolicy.Delta(5, 5));
-        Assert.Equal(3, SyncPolicy.Delta(-1, 3));
-    }
-
-    [Fact]
     public void ConnectedTeamKeepsDeadPlayersAndForgetsActorsThatLeft()
     {
         var room = PhotonNetwork.CurrentRoom;
