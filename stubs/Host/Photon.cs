@@ -20,8 +20,7 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendReliable = new SendOptions();
     }
 
     public class Hashtable : Dictionary<object, object> { }
@@ -35,7 +34,6 @@ namespace Photon.Realtime
         public string UserId { get; set; }
         public string NickName { get; set; }
         public Player(int actorNumber, string userId, string nickName = null) { ActorNumber = actorNumber; UserId = userId; NickName = nickName; }
-        public bool IsLocal => this == Photon.Pun.PhotonNetwork.LocalPlayer;
     }
 
     public class Room
@@ -103,7 +101,6 @@ namespace Photon.Pun
             room.AddPlayer(local);
             CurrentRoom = room; LocalPlayer = local;
         }
-        public static void LeaveRoom() { CurrentRoom = null; LocalPlayer = null; }
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
@@ -123,7 +120,6 @@ namespace Photon.Pun
         public int ViewID;
         public Player Owner;
         public int OwnerActorNr => Owner?.ActorNumber ?? 0;
-        public bool IsMine => Owner != null && Owner == PhotonNetwork.LocalPlayer;
         /// <summary>Every RPC this view sent, in order.</summary>
         public readonly List<(string Method, Player Target, object[] Args)> Rpcs = new();
 

@@ -119,7 +119,6 @@ namespace UnityEngine
             get => _parent;
             set { _parent?.children.Remove(this); _parent = value; value?.children.Add(this); }
         }
-        public void SetParent(Transform value) => parent = value;
 
         // Plain geometry: a point is scaled, then offset by the local position, up to the root.
         public Vector3 TransformPoint(Vector3 p)
@@ -180,8 +179,7 @@ namespace UnityEngine
 
         public static void Step(float deltaTime = 0.1f)
         {
-            Time.deltaTime = deltaTime;
-            Time.time += deltaTime; Time.unscaledTime += deltaTime;
+            Time.unscaledTime += deltaTime;
             var live = Behaviours.Where(b => b && b.enabled && b.gameObject.activeInHierarchy).ToList();
             foreach (var b in live.Where(b => !b.started)) { b.started = true; Call(b, "Start"); }
             foreach (var b in live) if (b) Call(b, "FixedUpdate");
@@ -199,16 +197,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, unscaledTime, deltaTime;
+        public static float unscaledTime;
     }
 
     public static class Mathf
     {
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
-        public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
         public static float Clamp01(float value) => Math.Clamp(value, 0f, 1f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
