@@ -1,4 +1,4 @@
-namespace SharedUpgradesFix;
+namespace SharedUpgradesFix.Repeat;
 
 using System;
 using System.Collections.Generic;

@@ -252,7 +252,7 @@ internal static class MoreInterop
         _items = AccessTools.Field(_plugin.GetType(), "upgradeItems");
         _playerUpgrade = itemType is null ? null : AccessTools.Field(itemType, "playerUpgrade");
         _entries = itemType is null ? null : AccessTools.Field(itemType, "configEntries");
-        if (_items is null || _playerUpgrade is null || _entries is null) return;
+        if (_items is null || _playerUpgrade is null || _entries is null) { _items = null; return; }
         try
         {
             MethodInfo tick = AccessTools.Method(muAssembly.GetType("MoreUpgrades.Classes.MoreUpgradesManager"), "FixedUpdate");
