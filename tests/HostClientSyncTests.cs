@@ -15,7 +15,7 @@ using Xunit;
 namespace SharedUpgradesFix.Tests;
 
 /// <summary>
-/// Host and client sync over the room (J7, J8, J9, J11). One process plays both sides: as host it
+/// Host and client sync over the room. One process plays both sides: as host it
 /// reads what the plug-in put in the outbox; then the teammate becomes master, so this machine is
 /// a client, and the room delivers the host's packets from the master's actor.
 /// </summary>

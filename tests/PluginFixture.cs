@@ -23,16 +23,16 @@ public sealed class PluginFixture
         Console.SetOut(new LogWriter(Console.Out));
         if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath, true);
         Directory.CreateDirectory(ConfigPath);
-        // Written by this plug-in under another file name (J2), with old lists that seed options (J3).
+        // Written by this plug-in under another file name, with old lists that seed options.
         File.WriteAllText(Path.Combine(ConfigPath, "old-compatibility.cfg"),
             "## Settings file was created by plugin SharedUpgradesPlus-compatibilitytweaks v1.5.2\n\n[Popups]\nPopupSeconds = 6\n");
-        // Old lists of the upgrade options (J3), naming stat-key upgrades that only the option tests look at.
+        // Old lists of the upgrade options, naming stat-key upgrades that only the option tests look at.
         File.AppendAllText(Path.Combine(ConfigPath, "old-compatibility.cfg"),
             "\n[Overrides]\nTreatAsTeamPooled = Team Radar; PocketLight, playerUpgradeSpareBattery\nNeverTreatAsTeamPooled = pocket light, Mod:Spare Battery\n\n[Reconciliation]\nExcludedUpgrades = sparebattery, OldLantern\n");
         File.WriteAllText(Path.Combine(ConfigPath, "other.cfg"),
             "## Settings file was created by plugin SomeOtherPlugin v1.0.0\n\n[Popups]\nPopupSeconds = 9\n");
         BepInEx.Paths.ConfigPath = ConfigPath;
-        BepInEx.Bootstrap.Chainloader.Load(typeof(SlrPatchPlugin)); // installed alongside, so Awake warns (J1)
+        BepInEx.Bootstrap.Chainloader.Load(typeof(SlrPatchPlugin)); // installed alongside, so Awake warns
         Run.LoadPlugins(ConfigPath);
         Run.Start();
         UnityEngine.Engine.Run(1f);

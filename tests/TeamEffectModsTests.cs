@@ -17,7 +17,7 @@ using Xunit;
 
 namespace SharedUpgradesFix.Tests;
 
-/// <summary>MoreUpgrades and SLRUpgradePack: team-pool detection (J4), team-effect repairs (J10), MoreUpgrades interop (J14), their max level (J5).</summary>
+/// <summary>MoreUpgrades and SLRUpgradePack: team-pool detection, team-effect repairs, MoreUpgrades interop, their max level.</summary>
 [Collection("plugin")]
 public class TeamEffectModsTests
 {
