@@ -74,9 +74,9 @@ namespace SharedUpgradesFix
                 // runs last so its layout replaces whatever the fitter did.
                 harmony.Patch(fetch,
                     prefix: new HarmonyMethod(typeof(GroupedUpgradePanel), nameof(Prepare)),
-                    postfix: new HarmonyMethod(typeof(GroupedUpgradePanel), nameof(Render)) { priority = 800, before = new[] { FitterGuid } });
+                    postfix: new HarmonyMethod(typeof(GroupedUpgradePanel), nameof(Render)) { priority = Priority.First, before = new[] { FitterGuid } });
                 harmony.Patch(fetch,
-                    postfix: new HarmonyMethod(typeof(GroupedUpgradePanel), nameof(Fit)) { priority = 0, after = new[] { FitterGuid } });
+                    postfix: new HarmonyMethod(typeof(GroupedUpgradePanel), nameof(Fit)) { priority = Priority.Last, after = new[] { FitterGuid } });
                 _ready = true;
                 Plugin.Log.LogInfo("Grouped upgrade panel ready: keep the original font size; use two columns when one would not fit. TextUpgradesUIScale may remain enabled.");
             }

@@ -128,10 +128,10 @@ internal sealed class HostRules : MonoBehaviour
             if (key is null || key.Length > 128 || key.Length <= "playerUpgrade".Length || !key.StartsWith("playerUpgrade", StringComparison.Ordinal) || rules.ContainsKey(key) ||
                 handling[i] is < 1 or > 3 || cap[i] < 0)
                 return false;
-            // Charges survive only when sharing is allowed, handling is 3 and flag 12
+            // Charges survive only when sharing is allowed, handling is Consumable and flag 12
             // (TrackConsumableCharges) is on; consumables always use Consumable regardless of what
             // the host sent.
-            rules.Add(key, new Rule { Handling = SyncPolicy.Consumable(key) ? UpgradeHandling.Consumable : (UpgradeHandling)handling[i], Allow = allow[i], Cap = cap[i], Charges = charges[i] && allow[i] && handling[i] == 3 && flags[12] });
+            rules.Add(key, new Rule { Handling = SyncPolicy.Consumable(key) ? UpgradeHandling.Consumable : (UpgradeHandling)handling[i], Allow = allow[i], Cap = cap[i], Charges = charges[i] && allow[i] && handling[i] == (int)UpgradeHandling.Consumable && flags[12] });
         }
         // Host state and display policy are reset only when the rules actually differ, so the
         // periodic heartbeat resend does not wipe reconciliation progress.

@@ -494,7 +494,7 @@ namespace SharedUpgradesFix
             // around the game's own call. The finalizer runs at First priority and, unlike a
             // postfix, also runs when the call throws.
             var before = new HarmonyMethod(typeof(ShopUpgradeFilter), nameof(Before)) { priority = Priority.Last };
-            var after = new HarmonyMethod(typeof(ShopUpgradeFilter), nameof(After)) { priority = 800 };
+            var after = new HarmonyMethod(typeof(ShopUpgradeFilter), nameof(After)) { priority = Priority.First };
             harmony.Patch(m, prefix: before, finalizer: after);
             harmony.Patch(weighted, prefix: before, finalizer: after);
         }
