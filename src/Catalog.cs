@@ -53,7 +53,6 @@ internal static class Catalog {
             return;
         }
         const BindingFlags AnyStatic = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static;
-        const BindingFlags AnyInstance = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
         _repoDict = upgradesType.GetField("_playerUpgrades", AnyStatic);
         _repoProp = upgradesType.GetProperty("PlayerUpgrades", AnyStatic);
         _idField = _repoPlayerUpgrade.GetField("UpgradeId", AnyInstance);
@@ -349,7 +348,7 @@ internal static class Catalog {
         // The vanilla group sorts as "" so it is logged first.
         foreach (var g in ByKey.Values.GroupBy(u => u.Source).OrderBy(g => g.Key == "R.E.P.O. (vanilla)" ? "" : g.Key)) {
             var names = g.OrderBy(u => u.Id).Select(u => {
-                var bits = new System.Collections.Generic.List<string>();
+                var bits = new List<string>();
                 if (UpgradeOptions.Effective(u) == UpgradeHandling.Consumable)
                     bits.Add("consumable: no highest-level refill");
                 if (!UpgradeOptions.SharingAllowed(u)) bits.Add("sharing disabled in patch options");

@@ -101,7 +101,6 @@ internal sealed class ChargeLedger : MonoBehaviour {
         RegisterSave();
         _installed = true;
         Plugin.Log.LogInfo("Host consumable ledger ready: verified pickups grant once; each player's spent charges remain separate and save with the run. Requires 100% host sharing for managed keys.");
-        return;
     }
 
     private static void RegisterSave() {
@@ -362,7 +361,7 @@ internal sealed class ChargeLedger : MonoBehaviour {
     private static void ApplyBalances() {
         var model = Host ? _model : _remote;
         if (model == null || !HostRules.Ready) return;
-        foreach (var pair in model!.Upgrades) {
+        foreach (var pair in model.Upgrades) {
             if (!Owns(pair.Key)) continue;
             var players = new HashSet<string>(Players(pair.Key), StringComparer.Ordinal);
             foreach (var wallet in pair.Value.Players) {

@@ -100,7 +100,7 @@ internal sealed class HostRules : MonoBehaviour
                     Plugin.ShareSyncHostUpgrades.Value, Plugin.SendPopups.Value, Plugin.ReconcileHighest.Value, Plugin.SyncTeamContributions.Value, Plugin.RepairSlrTeamIdentity.Value,
                     Plugin.RepairMoreItemValue.Value, Plugin.RepairMoreItemResist.Value, Plugin.ShowTeamPooledLevels.Value,
                     Plugin.TrackConsumableCharges.Value, Plugin.FitUpgradePanel.Value, Plugin.GrantConsumablesToLateJoiners.Value },
-            (float)SafeInterval(Plugin.ReconcileSeconds.Value),
+            SafeInterval(Plugin.ReconcileSeconds.Value),
             upgrades.Select(u => u.Key).ToArray(), upgrades.Select(u => (int)UpgradeOptions.Effective(u)).ToArray(),
             upgrades.Select(UpgradeOptions.SharingAllowed).ToArray(), upgrades.Select(u => Math.Max(0, u.MaxLevel())).ToArray(),
             upgrades.Select(u => ChargeLedger.OwnsCandidate(u.Key)).ToArray()
@@ -220,7 +220,7 @@ internal static class MoreInterop
 
     internal static Assembly NativeOwner(object registered)
     {
-        if (_plugin is null || registered is null || _playerUpgrade is null || _items?.GetValue(_plugin) is not System.Collections.IEnumerable items) return null;
+        if (_plugin is null || registered is null || _playerUpgrade is null || _items?.GetValue(_plugin) is not IEnumerable items) return null;
         foreach (object item in items) if (_playerUpgrade.GetValue(item) == registered)
         {
             string id = registered.GetType().GetField("UpgradeId")?.GetValue(registered) as string;
@@ -268,7 +268,7 @@ internal static class MoreInterop
     internal static bool TryTeamSharing(string id, out bool enabled)
     {
         enabled = false;
-        if (_items?.GetValue(_plugin) is not System.Collections.IEnumerable items) return false;
+        if (_items?.GetValue(_plugin) is not IEnumerable items) return false;
         foreach (object item in items)
         {
             string key = UpgradeKey(_playerUpgrade.GetValue(item));

@@ -119,6 +119,6 @@ namespace SharedUpgradesFix
         /// Unknown keys fall back to the old excluded list, because without UpgradeInfo no handling
         /// can be resolved.
         /// </summary>
-        internal static bool Excluded(string key) => SyncPolicy.Consumable(key) ? true : (Catalog.TryGet(key, out var info) ? Effective(info) == UpgradeHandling.Consumable : SyncPolicy.Excluded(key, _oldExcluded));
+        internal static bool Excluded(string key) => SyncPolicy.Consumable(key) || (Catalog.TryGet(key, out var info) ? Effective(info) == UpgradeHandling.Consumable : SyncPolicy.Excluded(key, _oldExcluded));
     }
 }
