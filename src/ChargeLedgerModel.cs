@@ -144,23 +144,23 @@ internal sealed class ChargeLedgerModel {
         || !data.TryGetValue("$epoch", out var epoch) || epoch <= 0
         || !data.TryGetValue("$revision", out var revision) || revision < 0) return false;
     try {
-      var ledger2 = new ChargeLedgerModel(epoch) { Revision = revision };
+      var result = new ChargeLedgerModel(epoch) { Revision = revision };
       // Grant rows load first so every wallet row can find its upgrade.
-      foreach (var kv in data.Where(kvCapture => kvCapture.Key.StartsWith("g|", StringComparison.Ordinal))) {
+      foreach (var kv in data.Where(row => row.Key.StartsWith("g|", StringComparison.Ordinal))) {
         var key = Encoding.UTF8.GetString(Convert.FromBase64String(kv.Key[2..]));
         if (!ValidKey(key) || kv.Value < 0
-            || ledger2.Upgrades.Count >= MaxUpgrades
-            || ledger2.Upgrades.ContainsKey(key)) return false;
-        ledger2.Upgrades.Add(key, new Upgrade { Grants = kv.Value });
+            || result.Upgrades.Count >= MaxUpgrades
+            || result.Upgrades.ContainsKey(key)) return false;
+        result.Upgrades.Add(key, new Upgrade { Grants = kv.Value });
       }
-      foreach (var kv in data.Where(kvCapture => kvCapture.Key.StartsWith("i|", StringComparison.Ordinal))) {
+      foreach (var kv in data.Where(row => row.Key.StartsWith("i|", StringComparison.Ordinal))) {
         var parts = kv.Key.Split('|');
         if (parts.Length != 3) return false;
         var key = Encoding.UTF8.GetString(Convert.FromBase64String(parts[1]));
         var owner = Encoding.UTF8.GetString(Convert.FromBase64String(parts[2]));
         // The encoded "key|owner" payload names the matching u and s rows.
         var payload = kv.Key[2..];
-        if (!ValidOwner(owner) || !ledger2.Upgrades.TryGetValue(key, out var u)
+        if (!ValidOwner(owner) || !result.Upgrades.TryGetValue(key, out var u)
             || u.Players.Count >= MaxOwners
             || !data.TryGetValue("u|" + payload, out var used)
             || !data.TryGetValue("s|" + payload, out var seen) || kv.Value < 0
@@ -173,9 +173,9 @@ internal sealed class ChargeLedgerModel {
       foreach (var extra in data.Keys.Where(key => key.StartsWith("u|", StringComparison.Ordinal)
           || key.StartsWith("s|", StringComparison.Ordinal)))
         if (!data.ContainsKey("i|" + extra[2..])) return false;
-      if (ledger2.Upgrades.Values.SelectMany(ledgerUpgrade => ledgerUpgrade.Players.Keys)
+      if (result.Upgrades.Values.SelectMany(ledgerUpgrade => ledgerUpgrade.Players.Keys)
           .Distinct(StringComparer.Ordinal).Count() > MaxOwners) return false;
-      ledger = ledger2;
+      ledger = result;
       return true;
     } catch (Exception e) when (e is FormatException or ArgumentException) {
       return false;
@@ -189,7 +189,7 @@ internal sealed class ChargeLedgerModel {
       .Distinct(StringComparer.Ordinal).OrderBy(owner => owner,
       StringComparer.Ordinal).ToArray();
     var rank = new List<int>();
-    var owner2 = new List<int>();
+    var ownerIndex = new List<int>();
     var issued = new List<int>();
     var used = new List<int>();
     var seen = new List<int>();
@@ -197,7 +197,7 @@ internal sealed class ChargeLedgerModel {
       foreach (var w in Upgrades[ups[u]].Players) {
         rank.Add(u);
         // IndexOf always finds the owner, since own is built from these same wallets.
-        owner2.Add(Array.IndexOf(own, w.Key));
+        ownerIndex.Add(Array.IndexOf(own, w.Key));
         issued.Add(w.Value.Issued);
         used.Add(w.Value.Used);
         seen.Add(w.Value.Seen);
@@ -205,7 +205,7 @@ internal sealed class ChargeLedgerModel {
     // There are eleven slots in the order Decode expects, led by schema 1.
     return [1, Epoch, Revision,
       ups, ups.Select(key => Upgrades[key].Grants).ToArray(), own,
-      rank.ToArray(), owner2.ToArray(), issued.ToArray(), used.ToArray(), seen.ToArray()];
+      rank.ToArray(), ownerIndex.ToArray(), issued.ToArray(), used.ToArray(), seen.ToArray()];
   }
   internal static bool Decode(object raw, out ChargeLedgerModel ledger) {
     ledger = null;
@@ -223,20 +223,20 @@ internal sealed class ChargeLedgerModel {
         || ups.Distinct(StringComparer.Ordinal).Count() != ups.Length
         || own.Distinct(StringComparer.Ordinal).Count() != own.Length
         || grants.Any(grant => grant < 0)) return false;
-    var ledger2 = new ChargeLedgerModel(epoch) { Revision = revision };
+    var result = new ChargeLedgerModel(epoch) { Revision = revision };
     for (var u = 0; u < ups.Length; u++)
-      ledger2.Upgrades.Add(ups[u], new Upgrade { Grants = grants[u] });
+      result.Upgrades.Add(ups[u], new Upgrade { Grants = grants[u] });
     for (var i = 0; i < rank.Length; i++) {
       if (rank[i] < 0 || rank[i] >= ups.Length || owner[i] < 0 || owner[i] >= own.Length
           || issued[i] < 0 || used[i] < 0 || used[i] > issued[i] || seen[i] < 0
           || seen[i] > grants[rank[i]]) return false;
-      var u = ledger2.Upgrades[ups[rank[i]]];
+      var u = result.Upgrades[ups[rank[i]]];
       var name = own[owner[i]];
       // A repeated upgrade and owner pair rejects the whole packet instead of overwriting.
       if (u.Players.ContainsKey(name)) return false;
       u.Players.Add(name, new Wallet { Issued = issued[i], Used = used[i], Seen = seen[i] });
     }
-    ledger = ledger2;
+    ledger = result;
     return true;
   }
   internal sealed class Wallet {

@@ -27,7 +27,7 @@ namespace SharedUpgradesFix
         static readonly ConditionalWeakTable<StatsUI, Defaults> Original = new ConditionalWeakTable<StatsUI, Defaults>();
         static AccessTools.FieldRef<StatsUI, TMPro.TextMeshProUGUI> _names, _numbers, _header;
         static AccessTools.FieldRef<SemiUI, Vector2> _hideCurrent;
-        static Func<string, string> _name;
+        static Func<string, string> _displayName;
         static Action<StatsUI> _fetch;
         static System.Reflection.PropertyInfo _otherEnabled;
         static bool _ready, _warned;
@@ -60,7 +60,7 @@ namespace SharedUpgradesFix
                 _hideCurrent = AccessTools.FieldRefAccess<SemiUI, Vector2>("hidePositionCurrent");
                 var fetch = AccessTools.DeclaredMethod(typeof(StatsUI), "Fetch", Type.EmptyTypes);
                 _fetch = AccessTools.MethodDelegate<Action<StatsUI>>(fetch);
-                _name = AccessTools.MethodDelegate<Func<string, string>>(AccessTools.DeclaredMethod(
+                _displayName = AccessTools.MethodDelegate<Func<string, string>>(AccessTools.DeclaredMethod(
                     typeof(StatsUI), "GetUpgradeDisplayName", new[] { typeof(string) }));
                 if (Chainloader.PluginInfos.TryGetValue(FitterGuid, out var other) && other.Instance)
                     _otherEnabled = other.Instance.GetType().GetProperty("ModEnabled",
@@ -127,10 +127,10 @@ namespace SharedUpgradesFix
             saved.LeftEdge = header
                 ? Math.Min(saved.TextLeft, (header.localPosition.x + header.rect.xMin) * scale)
                 : saved.TextLeft;
-            var powerUp = EnergyUI.instance; var stamina = powerUp ? powerUp.transform as RectTransform : null;
+            var energy = EnergyUI.instance; var stamina = energy ? energy.transform as RectTransform : null;
             if (stamina && stamina.parent == hud)
             {
-                var lowest = powerUp.showPosition.y + stamina.rect.yMin * stamina.localScale.y;
+                var lowest = energy.showPosition.y + stamina.rect.yMin * stamina.localScale.y;
                 var highest = text.yMax * scale;
                 if (header)
                     highest = Math.Max(highest, (header.localPosition.y + header.rect.yMax * header.localScale.y) * scale);
@@ -188,16 +188,16 @@ namespace SharedUpgradesFix
             {
                 var saved = Get(__instance); if (saved == null) return;
                 var name = _names(__instance);
-                var number = _numbers(__instance);
+                var numbers = _numbers(__instance);
                 // Fit leaves the text resized and the numbers cleared. Restore the native sizing
                 // before Fetch runs so the game writes into its original settings.
                 if (saved.Touched)
                 {
-                    name.fontSize = saved.NameSize; number.fontSize = saved.NumberSize;
-                    name.enableAutoSizing = saved.NameAuto; number.enableAutoSizing = saved.NumberAuto;
-                    name.textWrappingMode = saved.NameWrap; number.textWrappingMode = saved.NumberWrap;
+                    name.fontSize = saved.NameSize; numbers.fontSize = saved.NumberSize;
+                    name.enableAutoSizing = saved.NameAuto; numbers.enableAutoSizing = saved.NumberAuto;
+                    name.textWrappingMode = saved.NameWrap; numbers.textWrappingMode = saved.NumberWrap;
                     name.lineSpacing = saved.NameSpacing;
-                    number.lineSpacing = saved.NumberSpacing;
+                    numbers.lineSpacing = saved.NumberSpacing;
                 }
             }
             catch (Exception e) { Warn(e); }
@@ -219,7 +219,7 @@ namespace SharedUpgradesFix
                 var local = SemiFunc.PlayerAvatarLocal();
                 if (!local) return;
                 var levels = TeamUpgradeDisplay.FetchForDisplay(StatsManager.instance, SemiFunc.PlayerGetSteamID(local));
-                var text = GroupedDisplayPolicy.Build(levels, _name,
+                var text = GroupedDisplayPolicy.Build(levels, _displayName,
                     key => Catalog.TryGet(key, out var info) && info.Pooled,
                     key => SyncPolicy.Normalize(Catalog.Strip(key)) == "extralife");
                 name.text = text.Names; numbers.text = text.Numbers;
@@ -238,7 +238,7 @@ namespace SharedUpgradesFix
 
         static void ReportSharedNames(IDictionary<string, int> levels)
         {
-            foreach (var name in GroupedDisplayPolicy.SharedNames(levels, _name))
+            foreach (var name in GroupedDisplayPolicy.SharedNames(levels, _displayName))
                 if (ReportedNames.Add(name))
                     Plugin.Log.LogWarning("Two upgrade rows share a name, so they are separate saved upgrades. " + name);
         }
@@ -325,18 +325,18 @@ namespace SharedUpgradesFix
             // At size 20, heights 48 and 24 give 1.2.
             var row = (names.GetPreferredValues("X\nX").y - names.GetPreferredValues("X").y) / font;
             if (!Finite(row) || row <= 0f) row = 1f;
-            var number = ColorUtility.ToHtmlStringRGB(saved.NumberColor);
+            var countColor = ColorUtility.ToHtmlStringRGB(saved.NumberColor);
             // Widths are measured per font unit, so layout widths scale linearly with the chosen
             // size.
             Func<string, float> measure = value => names.GetPreferredValues(value).x / font;
-            var layout = GroupedDisplayPolicy.Arrange(saved.SingleNames, saved.SingleNumbers, 1, number, measure);
+            var layout = GroupedDisplayPolicy.Arrange(saved.SingleNames, saved.SingleNumbers, 1, countColor, measure);
             var size = Fit(layout);
             var columns = 1;
             // A second column is tried only when one column would have to shrink below the
             // original size. It is kept only if it allows a larger font.
             if (size < font)
             {
-                var two = GroupedDisplayPolicy.Arrange(saved.SingleNames, saved.SingleNumbers, 2, number, measure);
+                var two = GroupedDisplayPolicy.Arrange(saved.SingleNames, saved.SingleNumbers, 2, countColor, measure);
                 var twoSize = Fit(two);
                 if (twoSize > size) { layout = two; size = twoSize; columns = 2; }
             }
@@ -379,11 +379,11 @@ namespace SharedUpgradesFix
 
         static void Park(StatsUI panel, float x)
         {
-            var open = panel.hidePosition; if (open.x == x) return;
+            var hidden = panel.hidePosition; if (hidden.x == x) return;
             var current = _hideCurrent(panel);
-            var followsVisible = current.x == open.x && current.y == open.y;
-            open.x = x; panel.hidePosition = open;
-            if (followsVisible) _hideCurrent(panel) = open;
+            var followsVisible = current.x == hidden.x && current.y == hidden.y;
+            hidden.x = x; panel.hidePosition = hidden;
+            if (followsVisible) _hideCurrent(panel) = hidden;
         }
 
         static bool Finite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);

@@ -74,8 +74,8 @@ namespace SharedUpgradesFix
                 _limit = AccessTools.Method(config, "UpgradeShareLimit", new[] { typeof(string) });
                 _trySetLevel = AccessTools.Method(sup.GetType("SharedUpgradesPlus.Services.RepoLibInterop"), "TrySetLevel");
             }
-            var players = repo?.GetType("REPOLib.Modules.PlayerUpgrade");
-            _repoApply = players == null ? null : AccessTools.Method(players, "ApplyUpgrade", new[] { typeof(string), typeof(int) });
+            var playerUpgrade = repo?.GetType("REPOLib.Modules.PlayerUpgrade");
+            _repoApply = playerUpgrade == null ? null : AccessTools.Method(playerUpgrade, "ApplyUpgrade", new[] { typeof(string), typeof(int) });
             var upgrades = repo?.GetType("REPOLib.Modules.Upgrades");
             _repoDictionary = upgrades == null ? null : AccessTools.Field(upgrades, "_playerUpgrades");
             // names and methods are parallel arrays: index i of one pairs with index i of the
@@ -315,9 +315,9 @@ namespace SharedUpgradesFix
                                 // 3.
                                 if (PhotonNetwork.InRoom)
                                 {
-                                    var punManager = PunManager.instance.GetComponent<PhotonView>();
+                                    var punView = PunManager.instance.GetComponent<PhotonView>();
                                     foreach (var actor in PhotonNetwork.PlayerListOthers)
-                                        if (!Patched(actor.ActorNumber)) punManager.RPC("TesterUpgradeCommandRPC", actor,
+                                        if (!Patched(actor.ActorNumber)) punView.RPC("TesterUpgradeCommandRPC", actor,
                                             steam, upgrade.Id, target - current);
                                 }
                             }

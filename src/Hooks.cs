@@ -318,9 +318,9 @@ internal static class Hooks
         // Returning false from this prefix skips SUP's distribution. __state stays null, so the
         // postfix sends nothing.
         if (TeamContributionSync.Applying || ChargeLedger.Applying) return false;
-        var u = Arg(__args, 1);
-        if (ChargeLedger.Owns(u)) return false;
-        if (HighestSync.Owns(u))
+        var key = Arg(__args, 1);
+        if (ChargeLedger.Owns(key)) return false;
+        if (HighestSync.Owns(key))
         {
             HighestSync.Request();
             return false;
@@ -329,13 +329,13 @@ internal static class Hooks
         // upgrade, its fallback distribution would pay the team a second
         // time for the same click.
         if (HostRules.Bool(nameof(Plugin.ShareOnce), Plugin.ShareOnce.Value)
-            && _supHooksRepoLib && _hookBracketed && _supHookDepth == 0 && Catalog.IsRepoLib(u))
+            && _supHooksRepoLib && _hookBracketed && _supHookDepth == 0 && Catalog.IsRepoLib(key))
         {
-            Plugin.Debug($"{u}: fallback share skipped, SharedUpgradesPlus' REPOLib hook shares this purchase.");
+            Plugin.Debug($"{key}: fallback share skipped, SharedUpgradesPlus' REPOLib hook shares this purchase.");
             return false;
         }
         if (HostRules.Bool(nameof(Plugin.SendPopups), Plugin.SendPopups.Value))
-            __state = Levels(u);
+            __state = Levels(key);
         return true;
     }
 
@@ -344,15 +344,15 @@ internal static class Hooks
         if (__state is null) return;
         try
         {
-            string? u = Arg(__args, 1);
-            var now = Levels(u);
+            string? key = Arg(__args, 1);
+            var now = Levels(key);
             if (now is null) return;
             var ctx = __args.Length != 0 ? __args[0] : null;
             string? buyerName = ctx != null ? _ctxPlayerName?.GetValue(ctx) as string : null;
             string? buyerId = ctx != null ? _ctxSteamId?.GetValue(ctx) as string : null;
-            string display = Catalog.TryGet(u, out var info)
+            string display = Catalog.TryGet(key, out var info)
                 ? info.DisplayName
-                : Catalog.Pretty(Catalog.Strip(u ?? "?"));
+                : Catalog.Pretty(Catalog.Strip(key ?? "?"));
             foreach (var (player, level) in now)
             {
                 // The buyer is matched by SteamID from the context; if it can't be read, the buyer

@@ -15,7 +15,7 @@ namespace SharedUpgradesFix
     internal static class ShopUpgradePolicy
     {
         // Normalized ids of upgrades that a single copy completes.
-        private static readonly HashSet<string> oneAndDone = new HashSet<string>(StringComparer.Ordinal)
+        private static readonly HashSet<string> OneAndDone = new HashSet<string>(StringComparer.Ordinal)
         {
             "mapplayercount", "mapplayertracker", "mapenemytracker", "mapcosmeticstracker", "valuablecount"
         };
@@ -27,7 +27,7 @@ namespace SharedUpgradesFix
         internal static bool IsOneAndDone(string id)
         {
             // The set holds normalized ids, so the id is normalized the same way before lookup.
-            return oneAndDone.Contains(SyncPolicy.Normalize(id));
+            return OneAndDone.Contains(SyncPolicy.Normalize(id));
         }
 
         /// <summary>

@@ -118,11 +118,11 @@ internal static class TeamEffectCompat
     {
         var code = instructions.ToList();
         _moreApplied = false;
-        bool Player(CodeInstruction i) => i.operand is MethodInfo m && m.DeclaringType.FullName == "REPOLib.Modules.PlayerUpgrade"
+        bool ReadsLevel(CodeInstruction i) => i.operand is MethodInfo m && m.DeclaringType.FullName == "REPOLib.Modules.PlayerUpgrade"
             && m.Name == "GetLevel" && m.ReturnType == typeof(int) && m.GetParameters() is [{ ParameterType: var p }] && p == typeof(PlayerAvatar);
         // One expected local-player read; only DollarValueSetLogic can contain
         // this factor-1 read of the value upgrade.
-        if (code.Count(Player) != 1) return code;
+        if (code.Count(ReadsLevel) != 1) return code;
         // Matches ldarg.0, 1f, ldloc.1, conv.r4, ldloc.0, "Scaling Factor", GetConfig<float>. The
         // bound leaves room for i+6 and is never negative.
         var factor = Enumerable.Range(0, Math.Max(0, code.Count - 6)).Where(i => code[i].opcode == OpCodes.Ldarg_0
